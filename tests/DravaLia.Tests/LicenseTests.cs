@@ -1,0 +1,15 @@
+namespace DravaLia.Tests;
+
+public class LicenseTests
+{
+    [Fact]
+    public void EveryKeyIsRefused()
+    {
+        Assert.False(CommercialLicense.Check(null, "ANY-KEY", out var license, out var message));
+        Assert.Null(license);
+        Assert.Contains("LicenseServer", message);
+        Assert.False(CommercialLicense.Check("https://license.vendor.example", "ANY-KEY", out license, out message));
+        Assert.Null(license);
+        Assert.Contains("Key không hợp lệ", message);
+    }
+}
