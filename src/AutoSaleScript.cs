@@ -113,7 +113,7 @@ internal static class AutoSaleScript
     internal static bool IsGameOrigin(string? source)
         => Uri.TryCreate(source, UriKind.Absolute, out var uri)
            && uri.Scheme == Uri.UriSchemeHttps
-           && uri.Host.Equals("play.webgame.example", StringComparison.OrdinalIgnoreCase)
+           && uri.Host.Equals("play.melririx.com", StringComparison.OrdinalIgnoreCase)
            && uri.Port == 443
            && string.IsNullOrEmpty(uri.UserInfo);
 
@@ -157,7 +157,7 @@ internal static class AutoSaleScript
         // while the page is hidden. The embedded scripts come before the install calls, so they
         // must define installSalePage, installNpcTrip and installSupplyPage.
         return $$$"""
-(() => { if (window !== window.top || location.origin !== 'https://play.webgame.example') return null;
+(() => { if (window !== window.top || location.origin !== 'https://play.melririx.com') return null;
 const options = {{{options}}};
 if (!window.__v073SaleBridge) {
   const pending = new Map();

@@ -16,7 +16,15 @@ public static class ProfileStore
     /// The name ends with the user's SID, so only sessions of the same user contend. If there is no
     /// SID, the name is the prefix alone.
     /// </summary>
-    private static readonly Mutex StoreMutex = new(false, StoreMutexPrefix + WindowsIdentity.GetCurrent().User?.Value);
+    private static readonly Mutex StoreMutex = new(false, StoreMutexPrefix + (IsWindows ? WindowsIdentity.GetCurrent().User?.Value : Environment.UserName));
+    private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+    /// <summary>
+    /// Mono has no SID (WindowsIdentity.User throws) and its named mutexes are process-local, so
+    /// there the outermost lease also holds a byte-range lock on profiles.lock, which excludes other
+    /// processes. Only the mutex owner touches these two fields.
+    /// </summary>
+    private static FileStream? _processLock;
+    private static int _leaseDepth;
 
     private static IDisposable LockStore()
     {
@@ -31,7 +39,25 @@ public static class ProfileStore
         {
             // Tiến trình từng giữ khóa đã kết thúc bất thường; nhận quyền và tiếp tục.
         }
+        if (_leaseDepth++ == 0 && !IsWindows)
+        {
+            try { _processLock = LockFile(); }
+            catch { _leaseDepth = 0; StoreMutex.ReleaseMutex(); throw; }
+        }
         return new StoreLease();
+    }
+
+    private static FileStream LockFile()
+    {
+        Directory.CreateDirectory(Root);
+        var file = new FileStream(Path.Combine(Root, "profiles.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        // Like the mutex, waits at most ten seconds.
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
+        {
+            try { file.Lock(0, 1); return file; }
+            catch (IOException) when (DateTime.UtcNow < deadline) { }
+            catch (IOException) { file.Dispose(); throw new IOException("Cấu hình đang được phiên khác cập nhật."); }
+        }
     }
 
     public static string Root => Path.Combine(
@@ -202,6 +228,10 @@ public static class ProfileStore
     /// </summary>
     private sealed class StoreLease : IDisposable
     {
-        public void Dispose() => StoreMutex.ReleaseMutex();
+        public void Dispose()
+        {
+            if (--_leaseDepth == 0) { _processLock?.Dispose(); _processLock = null; }
+            StoreMutex.ReleaseMutex();
+        }
     }
 }

@@ -14,6 +14,12 @@ internal static class Program
             SessionWorker.Run(args[1], workerLicense.IsCurrent);
             return;
         }
+        // The per-account recovery window, started with the profile id, behind the licence too.
+        if (args.Length == 2 && args[0] == "--personal-account")
+        {
+            if (CommercialLicense.TryLoad(out _, out _)) PersonalAccountHost.Run(args[1]);
+            return;
+        }
         if (!CommercialLicense.OpenManager(out var license)) return;
         using var main = new MainForm();
         using var timer = new System.Windows.Forms.Timer { Interval = 1000 };

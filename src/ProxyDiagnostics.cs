@@ -10,11 +10,14 @@ internal static class ProxyDiagnostics
         try
         {
             using var handler = new HttpClientHandler { AllowAutoRedirect = false };
+            // .NET Framework's HttpClient has no SOCKS: a SOCKS5 proxy is reached through the local
+            // HTTP bridge, which does the SOCKS5 login itself.
+            using var bridge = profile.ProxyMode == "socks5" ? new Socks5HttpBridge(profile) : null;
             if (profile.ProxyMode is "http" or "socks5")
             {
                 handler.UseProxy = true;
-                var proxy = new WebProxy(profile.ProxyMode + "://" + profile.ProxyAuthority);
-                if (!string.IsNullOrWhiteSpace(profile.ProxyUser))
+                var proxy = new WebProxy(bridge != null ? "http://127.0.0.1:" + bridge.LocalPort : profile.ProxyMode + "://" + profile.ProxyAuthority);
+                if (bridge == null && !string.IsNullOrWhiteSpace(profile.ProxyUser))
                     proxy.Credentials = new NetworkCredential(profile.ProxyUser, profile.ProxyPassword);
                 handler.Proxy = proxy;
             }

@@ -39,7 +39,7 @@ public sealed partial class SessionPane
     private DateTime _connectionNextReloadUtc, _connectionModuleSinceUtc, _connectionWorldSinceUtc,
         _partyNextActionUtc, _connectionNextActionUtc, _previousCpuAt, _lastProbeUtc;
     private string _connectionBlocked = "", _lastProbe = "chưa kiểm tra";
-    private string? _connectionLastNotice, _connectionCheckpointJson;
+    private string? _connectionLastNotice, _connectionCheckpointJson, _workerError;
     private readonly Dictionary<int, double> _previousProcessCpu = new();
     private readonly HashSet<string> _partyInvites = new();
 
@@ -123,7 +123,7 @@ public sealed partial class SessionPane
     {
         if (Page.IsDisposed) return;
         if (_window != null && !_window.IsDisposed)
-            _window.Text = Profile.Label + " · " + ProfileInfo + (StatusText.Length > 0 ? " · " + StatusText : "");
+            _window.Text = ProfileInfo + (StatusText.Length > 0 ? " · " + StatusText : "");
         Changed?.Invoke();
     }
 
@@ -150,6 +150,7 @@ public sealed partial class SessionPane
             {
                 // The main window runs each account in a worker process: this same program, or the
                 // entry program that hosts it.
+                _workerError = null;
                 _remoteSession = new RemoteSession(OnWorkerMessage, Assembly.GetEntryAssembly()?.Location);
                 await _remoteSession.ConnectAsync(Profile);
                 SetStatus("Đã mở phiên riêng · đang tải game");
@@ -187,7 +188,9 @@ public sealed partial class SessionPane
             ConfigureIpProbe?.Invoke(core);
             _placeholder.Visible = false;
             // The exit IP is checked through the browser and its proxy before the game loads.
+            // A proxy that does not answer fails the start here, with the check's message.
             await CheckExitIpAsync(false);
+            if (ExitIp.Length == 0) throw new InvalidOperationException(ExitIpStatus);
             InitializeConnection();
             core.Navigate(GameUrl);
             SetStatus("Đang tải game");
@@ -250,7 +253,7 @@ public sealed partial class SessionPane
         if (_window != null && !_window.IsDisposed) return _window;
         _window = new Form
         {
-            Text = Profile.Label + " · " + ProfileInfo, ClientSize = new(1280, 800), BackColor = Bg,
+            Text = ProfileInfo, ClientSize = new(1280, 800), BackColor = Bg,
             ForeColor = StudioTheme.Text, Font = new("Segoe UI", 9), StartPosition = FormStartPosition.CenterScreen
         };
         _window.Controls.Add(Page);
@@ -311,10 +314,12 @@ public sealed partial class SessionPane
         {
             case "ready": SetStatus("Phiên riêng đã sẵn sàng · đang mở game"); break;
             case "configure": ConfigureRequested?.Invoke(); break;
-            case "error": SetStatus(message.Error); break;
+            case "error": SetStatus(_workerError = message.Error); break;
             case "ended":
+                // The worker's last error, such as a failed start, stays on the card.
+                var error = _workerError;
                 StopSilently();
-                SetStatus("Phiên riêng đã kết thúc");
+                SetStatus(error ?? "Phiên riêng đã kết thúc");
                 break;
             case "state" when message.State is { } state:
                 ApplyWorkerState(remote, state);

@@ -365,7 +365,7 @@ public sealed partial class SessionPane
                         break;
                     case "disconnected" when _connectionBlocked.Length == 0:
                         if (CharacterEntryIntentController.ShouldRecover(new(
-                                state.InWorld, state.Phase, LastRecovery.ChannelId,
+                                state.World, state.Phase, LastRecovery.ChannelId,
                                 _connectionBlocked)))
                             await HardReloadConnectionAsync(core, false);
                         else await TryReconnectAsync(core, state, now, true);
@@ -482,11 +482,7 @@ public sealed partial class SessionPane
     {
         if (_remoteSession != null)
         {
-            // The world and name travel as base64 UTF-8. A name with a newline or colon then
-            // cannot break the "command:payload" format.
-            var payload = Convert.ToBase64String(
-                Encoding.UTF8.GetBytes($"{peer.WorldId}\n{peer.Name}"));
-            SendWorkerCommand("party-invite-current:" + payload, false, true);
+            _ = _remoteSession.SendAsync(new WorkerMessage { Kind = "party-restore", PartyPeer = peer });
             return;
         }
         if (!IsStarted || !_connectionEnabled ||
@@ -699,7 +695,16 @@ public sealed partial class SessionPane
             panel.Controls.Add(screenDraws);
             panel.Controls.Add(boostLabel); panel.Controls.Add(boost);
             panel.Controls.Add(target); panel.Controls.Add(note);
-            var apply = StudioTheme.Button("Áp dụng", (_, _) => { }, 130, true);
+            var apply = StudioTheme.Button("Áp dụng", (_, _) =>
+            {
+                Profile.NativeBackgroundMode = native.Checked; Profile.BackgroundAutoPriority = priority.Checked;
+                Profile.BackgroundCpuPercent = Math.Clamp((int)rate.Value, 1, 2); Profile.BackgroundSkipScreenDraws = screenDraws.Checked;
+                Profile.BackgroundFpsBoost = Math.Clamp((int)boost.Value, 0, 5);
+                try { if (!_fixtureMode) ProfileStore.UpdateOne(Profile); }
+                catch (Exception ex) { MessageBox.Show(dialog, "Đã áp dụng cho phiên này nhưng chưa lưu được: " + ex.Message, "CPU nền", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+                ApplyCpuLimit(); NotifyChanged();
+                dialog.DialogResult = DialogResult.OK;
+            }, 130, true);
             panel.Controls.Add(apply);
             dialog.Controls.Add(panel);
             dialog.AcceptButton = apply;

@@ -41,16 +41,19 @@
 //   GET /admin/state; POST /admin/account?user= {gold?, capacity?, drops?, items?:[{itemId, name?, kind?,
 //   count?, price?, protected?, locked?}]}; POST /admin/assets?status=403 (0 serves the assets again).
 using System.Net;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Text.Unicode;
 
 public static partial class Game
 {
     const string Host = "play.melririx.com";
     const int MapSeconds = 30;
     static readonly object Gate = new();
-    static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+        { Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) };
     static readonly Regex UserRule = new("^[a-z0-9_]{3,20}$");
     static readonly Dictionary<string, Account> Accounts = [];
     static readonly Dictionary<string, Session> Sessions = [];
@@ -58,15 +61,15 @@ public static partial class Game
     static readonly (int Id, string Name)[] Maps =
         [(11, "Đồng Cỏ Xanh"), (12, "Rừng Sương"), (13, "Hang Đá Đỏ"), (14, "Thung Lũng Gió")];
     static readonly (int ItemId, string Name, int Price)[] Wares =
-        [(1001, "Bình máu nhỏ", 20), (1002, "Bình máu lớn", 60), (2001, "Sâm nhỏ", 25), (2002, "Sâm lớn", 80)];
+        [(1001, "Kim Sang Dược(Tiểu)", 20), (1002, "Bình máu lớn", 60), (2001, "Nhân sâm hình người", 25), (2002, "Sâm lớn", 80)];
     static readonly (int ItemId, string Name, int Price, bool Protected)[] Loot =
         [(3001, "Giáp Da", 40, false), (3002, "Mũ Sắt", 35, false), (3003, "Kiếm Đồng", 55, false),
          (3004, "Nhẫn Ngọc Lam", 150, true)];
     static readonly Dictionary<string, (string Text, long Gold, int ItemId, int Count)> Gifts = new()
     {
         ["WELCOME2026"] = ("1.000 vàng", 1000, 0, 0),
-        ["TANTHU2026"] = ("10 Bình máu nhỏ", 0, 1001, 10),
-        ["MELRIRIX"] = ("200 vàng và 5 Sâm nhỏ", 200, 2001, 5),
+        ["TANTHU2026"] = ("10 Kim Sang Dược(Tiểu)", 0, 1001, 10),
+        ["MELRIRIX"] = ("200 vàng và 5 Nhân sâm hình người", 200, 2001, 5),
     };
     static readonly HashSet<string> ExpiredGifts = ["HETHAN2025"];
 
@@ -115,7 +118,7 @@ public static partial class Game
         app.MapGet("/assets/client.js", () => _assetStatus != 0 ? Results.StatusCode(_assetStatus) :
             Results.Content(ClientJs, "text/javascript; charset=utf-8")).RequireHost(Host);
         var api = app.MapGroup("/api").RequireHost(Host);
-        api.MapPost("/login", Login);
+        api.MapPost("/login", (Delegate)Login);
         api.MapGet("/channels", async () =>
         {
             await Task.Delay(500);
@@ -127,7 +130,7 @@ public static partial class Game
                 }), Json);
         });
         api.MapGet("/state", (HttpContext ctx) => Act(ctx, "state", null));
-        api.MapPost("/gift", Gift);
+        api.MapPost("/gift", (Delegate)Gift);
         api.MapPost("/{**action}", async (HttpContext ctx, string action) => Act(ctx, action, await Body(ctx)));
 
         var admin = app.MapGroup("/admin").RequireHost(Host).AddEndpointFilter(async (ctx, next) =>

@@ -140,9 +140,10 @@ public class CoreWebView2
         get => _memoryLevel;
         set
         {
-            _memoryLevel = value;
-            if (value == CoreWebView2MemoryUsageTargetLevel.Low)
+            // Only a change to Low asks the browser to shed memory; setting the same level again does nothing.
+            if (value == CoreWebView2MemoryUsageTargetLevel.Low && _memoryLevel != value)
                 _ = Send("Memory.simulatePressureNotification", new { level = "critical" });
+            _memoryLevel = value;
         }
     }
 
@@ -163,9 +164,11 @@ public class CoreWebView2
             var setup = new[]
             {
                 core.Send("Page.enable"), core.Send("Runtime.enable"), core.Send("Network.enable"),
+                // Every request pauses (only then does a 401/407 reach Fetch.authRequired); all but the
+                // top-level document continue at once.
                 core.Send("Fetch.enable", new
                 {
-                    patterns = new[] { new { urlPattern = "*", resourceType = "Document", requestStage = "Request" } },
+                    patterns = new[] { new { urlPattern = "*", requestStage = "Request" } },
                     handleAuthRequests = true,
                 }),
                 core.Send("Runtime.addBinding", new { name = Binding }),
@@ -270,7 +273,7 @@ public class CoreWebView2
             case "Fetch.requestPaused":
             {
                 var requestId = Text(p, "requestId");
-                if (Text(p, "frameId") != _mainFrame)
+                if (Text(p, "resourceType") != "Document" || Text(p, "frameId") != _mainFrame)
                 {
                     _ = Send("Fetch.continueRequest", new { requestId });
                     break;

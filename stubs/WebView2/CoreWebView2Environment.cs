@@ -82,7 +82,7 @@ public class CoreWebView2Environment
             "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage",
             "--disable-features=NetworkTimeServiceQuerying,HttpsUpgrades", "--remote-debugging-port=0", "--ignore-certificate-errors",
             "--proxy-bypass-list=<-loopback>", Quote("--user-data-dir=" + _userDataFolder),
-            Quote("--host-resolver-rules=" + HostResolverRules()), _arguments,
+            Quote("--host-resolver-rules=" + HostResolverRules()), _arguments, "about:blank",
         });
         var process = Process.Start(new ProcessStartInfo(_executable, arguments)
         {
@@ -123,7 +123,8 @@ public class CoreWebView2Environment
             if (fields.Length < 2 || !fields[0].StartsWith("127.", StringComparison.Ordinal)) continue;
             rules.AddRange(fields.Skip(1).Select(name => $"MAP {name} {fields[0]}"));
         }
-        rules.Add("MAP * ~NOTFOUND , EXCLUDE localhost , EXCLUDE 127.0.0.1");
+        // Loopback literals stay excluded: the rules also apply to the proxy host (127.0.0.2...).
+        rules.Add("MAP * ~NOTFOUND , EXCLUDE localhost , EXCLUDE 127.*");
         return string.Join(", ", rules);
     }
 

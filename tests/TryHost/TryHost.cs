@@ -9,7 +9,7 @@ internal static class TryHost
     {
         ApplicationConfiguration.Initialize();
         if (args.Length == 2 && args[0] == "--session-worker") { SessionWorker.Run(args[1]); return; }
-        if (args.Length == 2 && args[0] == "--personal") { PersonalAccountHost.Run(args[1]); return; }
+        if (args.Length == 2 && args[0] == "--personal-account") { PersonalAccountHost.Run(args[1]); return; }
         System.Windows.Forms.Application.Run(new MainForm());
     }
 }
