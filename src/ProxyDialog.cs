@@ -34,6 +34,7 @@ internal sealed class ProxyDialog : Form
         int row = 1;
         root.ColumnStyles.Add(new(SizeType.Absolute, 170));
         root.ColumnStyles.Add(new(SizeType.Percent, 100));
+        root.RowStyles.Add(new(SizeType.Absolute, 44));
         var title = StudioTheme.Label(existing == null ? "Tài khoản mới" : "Tài khoản · " + label, 17, true);
         root.Controls.Add(title, 0, 0);
         root.SetColumnSpan(title, 2);

@@ -1,0 +1,100 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Text.Json.Nodes;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DravaLia.Tests;
+
+// Test support: one WinForms thread for every test, a private data folder, and the stand-in game's admin API.
+internal static class Harness
+{
+    private static readonly BlockingQueue Work = new();
+
+    [ModuleInitializer]
+    internal static void Isolate()
+    {
+        // ProfileStore.Root follows the data folder; worker processes inherit it.
+        var data = Path.Combine(Path.GetTempPath(), "dravalia-tests-" + Process.GetCurrentProcess().Id);
+        Directory.CreateDirectory(data);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            using var timer = new System.Windows.Forms.Timer { Interval = 20 };
+            timer.Tick += (_, _) => { while (Work.TryTake(out var job)) job(); };
+            timer.Start();
+            Application.Run();
+        }) { IsBackground = true, Name = "ui" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    /// <summary>Runs an async body on the UI thread and waits for it.</summary>
+    internal static void Ui(Func<Task> body, int seconds = 180)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Work.Add(async () =>
+        {
+            try { await body(); done.TrySetResult(true); }
+            catch (Exception ex) { done.TrySetException(ex); }
+        });
+        if (!done.Task.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("UI body did not finish");
+        if (done.Task.Exception is { } error) ExceptionDispatchInfo.Capture(error.InnerException!).Throw();
+    }
+
+    internal static async Task Until(Func<bool> condition, int seconds, Func<Task>? step = null)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in " + seconds + " s");
+            if (step != null) await step();
+            await Task.Delay(250);
+        }
+    }
+
+    internal static AccountProfile Account(string label, string user = "") => new()
+    {
+        Label = label, GameUsername = user, GamePassword = "secret", RememberGameLogin = user.Length > 0,
+        AutoReconnect = true
+    };
+
+    /// <summary>A worker-side pane in this process, its window shown and its session started.</summary>
+    internal static async Task<SessionPane> StartAsync(AccountProfile profile)
+    {
+        var pane = new SessionPane(profile) { IsDedicatedWorker = true };
+        pane.AttachWorkerBudget(BrowserCpuLimiter.ForDedicatedWorker());
+        pane.EnsureAccountWindow().Show();
+        await pane.StartOrShowAsync();
+        return pane;
+    }
+
+    internal static void Stop(SessionPane pane)
+    {
+        pane.StopSilently();
+        pane.DisposeAccountWindow();
+    }
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    internal static async Task<JsonNode> GameAdminAsync(string path, string? json = null)
+    {
+        var uri = "https://play.melririx.com/admin/" + path;
+        using var response = path == "state"
+            ? await Http.GetAsync(uri)
+            : await Http.PostAsync(uri, new StringContent(json ?? "{}", System.Text.Encoding.UTF8, "application/json"));
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync()) ?? new JsonObject();
+    }
+
+    internal static string UniqueUser(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    private sealed class BlockingQueue
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<Action> _items = new();
+        public void Add(Action job) => _items.Enqueue(job);
+        public bool TryTake(out Action job) => _items.TryDequeue(out job!);
+    }
+}
