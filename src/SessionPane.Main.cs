@@ -154,6 +154,8 @@ public sealed partial class SessionPane
                 _remoteSession = new RemoteSession(OnWorkerMessage, Assembly.GetEntryAssembly()?.Location);
                 await _remoteSession.ConnectAsync(Profile);
                 SetStatus("Đã mở phiên riêng · đang tải game");
+                // The start ends with the worker's first report after its own start, or its end.
+                for (int i = 0; i < 600 && _remoteSession is { Starting: true }; i++) await Task.Delay(200);
                 return;
             }
             var arguments = "";
@@ -163,13 +165,7 @@ public sealed partial class SessionPane
                 _socksBridge = new Socks5HttpBridge(Profile);
                 arguments = "--proxy-server=http://127.0.0.1:" + _socksBridge.LocalPort;
             }
-            _environment = await CoreWebView2Environment.CreateAsync(null, ProfileStore.GetBrowserDataFolder(Profile),
-                new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = arguments });
-            _webView = new WebView2 { Dock = DockStyle.Fill };
-            Page.Controls.Add(_webView);
-            _webView.BringToFront();
-            await _webView.EnsureCoreWebView2Async(_environment);
-            var core = _webView.CoreWebView2!;
+            var core = await CreateBrowserAsync(ProfileStore.GetBrowserDataFolder(Profile), arguments);
             core.NavigationStarting += (_, e) =>
             {
                 if (PauseBlockedModuleNavigation(e.Uri)) { e.Cancel = true; return; }
@@ -209,6 +205,17 @@ public sealed partial class SessionPane
         }
     }
 
+    private async Task<CoreWebView2> CreateBrowserAsync(string dataFolder, string arguments)
+    {
+        _environment = await CoreWebView2Environment.CreateAsync(null, dataFolder,
+            new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = arguments });
+        _webView = new WebView2 { Dock = DockStyle.Fill };
+        Page.Controls.Add(_webView);
+        _webView.BringToFront();
+        await _webView.EnsureCoreWebView2Async(_environment);
+        return _webView.CoreWebView2!;
+    }
+
     public void ShowGame()
     {
         VisibilityRequestEpoch++;
@@ -228,6 +235,7 @@ public sealed partial class SessionPane
         }
         ApplyCpuLimit();
         ApplyMemoryTarget(UseLowMemoryInBackground);
+        ApplyRam250();
         SetStatus("Đang hiện game");
     }
 
@@ -245,6 +253,7 @@ public sealed partial class SessionPane
         try { SetAccountCloak(true); } catch { }
         ApplyCpuLimit();
         ApplyMemoryTarget(UseLowMemoryInBackground);
+        ApplyRam250();
         SetStatus(CpuLimitStatus.Length > 0 ? "Đang chạy nền · " + CpuLimitStatus : "Đang chạy nền");
     }
 

@@ -207,17 +207,6 @@ public sealed partial class SessionPane
     }
 
     /// <summary>The environment and WebView steps shared by the game start and the CPU fixture.</summary>
-    private async Task<CoreWebView2> CreateBrowserAsync(string dataFolder, string arguments)
-    {
-        _environment = await CoreWebView2Environment.CreateAsync(null, dataFolder,
-            new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = arguments });
-        _webView = new WebView2 { Dock = DockStyle.Fill };
-        Page.Controls.Add(_webView);
-        _webView.BringToFront();
-        await _webView.EnsureCoreWebView2Async(_environment);
-        return _webView.CoreWebView2!;
-    }
-
     /// <summary>
     /// The worker's fixture mode: a browser with no proxy and its own temporary data folder runs a
     /// local busy page; the pulses it counts show how far the CPU cap slows it.
