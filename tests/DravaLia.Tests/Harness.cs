@@ -98,3 +98,27 @@ internal static class Harness
         public bool TryTake(out Action job) => _items.TryDequeue(out job!);
     }
 }
+
+// Reaches MainForm's private jobs the way its buttons and menus call them.
+internal static class Window
+{
+    private const System.Reflection.BindingFlags All = System.Reflection.BindingFlags.Instance |
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+
+    internal static object? Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, All)!.Invoke(target, args);
+
+    internal static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, All)!.GetValue(target)!;
+
+    /// <summary>Answers the next message box (a Form under Mono) and returns its text.</summary>
+    internal static async Task<string> AnswerAsync(DialogResult answer)
+    {
+        Form? box = null;
+        await Harness.Until(() => (box = Application.OpenForms.Cast<Form>()
+            .LastOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm")) != null, 20);
+        var text = box!.GetType().GetField("msgbox_text", All)?.GetValue(box) as string ?? box.Text;
+        box.DialogResult = answer;
+        await Task.Delay(200);
+        return text;
+    }
+}
