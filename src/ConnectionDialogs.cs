@@ -66,7 +66,7 @@ internal sealed class GameLoginDialog : Form
     public GameLoginDialog(AccountProfile profile)
     {
         Text = "Đăng nhập game · " + profile.Label;
-        ClientSize = new(460, 400); FormBorderStyle = FormBorderStyle.FixedDialog;
+        ClientSize = new(460, 330); FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = false; StartPosition = FormStartPosition.CenterParent;
         BackColor = StudioTheme.Surface; ForeColor = StudioTheme.Text; Font = new("Segoe UI", 10);
         ShowInTaskbar = false;

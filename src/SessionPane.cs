@@ -224,8 +224,9 @@ public sealed partial class SessionPane
             var state = LiveConnection;
             // The block reason is chosen in a fixed order: module/boot failure, then asset
             // refusal, page failure, credentials/verification, pause, and otherwise "stalled". A
-            // "manual" pause does not block.
-            if (state.Error is "credentials" or "verification" || state.Paused is not ("" or "manual") ||
+            // "manual" pause or a world exit (handled below) does not block.
+            if (state.Error is "credentials" or "verification" || state.Paused is not ("" or "manual") &&
+                !state.Paused.StartsWith("world-exit:", StringComparison.Ordinal) ||
                 state.ModuleFailed || state.BootFailed || _connectionNavigationFailed ||
                 _connectionReloadAttempts >= 2 && state.Phase is "loading" or "reconnecting-game" ||
                 _connectionLoginAttempts >= 4 && state.NativeBusy) _connectionBlocked = state.ModuleFailed || state.BootFailed ? "module" : _connectionAssetBlockedStatus > 0 ? "asset-access" : _connectionNavigationFailed ? "page" : state.Error is "credentials" or "verification" ? state.Error : state.Paused is not ("" or "manual") ? "paused" : "stalled";

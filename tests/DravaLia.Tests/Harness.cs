@@ -45,14 +45,25 @@ internal static class Harness
         if (done.Task.Exception is { } error) ExceptionDispatchInfo.Capture(error.InnerException!).Throw();
     }
 
-    internal static async Task Until(Func<bool> condition, int seconds, Func<Task>? step = null)
+    internal static async Task Until(Func<bool> condition, int seconds, Func<Task>? step = null, int intervalMs = 250)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
         {
             if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in " + seconds + " s");
             if (step != null) await step();
-            await Task.Delay(250);
+            await Task.Delay(intervalMs);
+        }
+    }
+
+    internal static async Task<T> PollAsync<T>(Func<Task<T>> read, Func<T, bool> done, int seconds)
+    {
+        var clock = Stopwatch.StartNew();
+        for (var value = await read(); ; value = await read())
+        {
+            if (done(value)) return value;
+            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("value not reached in " + seconds + " s");
+            await Task.Delay(500);
         }
     }
 
@@ -84,9 +95,9 @@ internal static class Harness
     {
         var uri = "https://play.melririx.com/admin/" + path;
         using var response = path == "state"
-            ? await Http.GetAsync(uri)
-            : await Http.PostAsync(uri, new StringContent(json ?? "{}", System.Text.Encoding.UTF8, "application/json"));
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync()) ?? new JsonObject();
+            ? await Http.GetAsync(uri).ConfigureAwait(false)
+            : await Http.PostAsync(uri, new StringContent(json ?? "{}", System.Text.Encoding.UTF8, "application/json")).ConfigureAwait(false);
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false)) ?? new JsonObject();
     }
 
     internal static string UniqueUser(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -121,4 +132,29 @@ internal static class Window
         await Task.Delay(200);
         return text;
     }
+}
+
+internal static class Game
+{
+    /// <summary>A worker-side pane logged in through its saved login and standing in the world.</summary>
+    internal static async Task<SessionPane> EnterAsync(AccountProfile profile)
+    {
+        var pane = await Harness.StartAsync(profile);
+        // The worker's own cadence: a connection pass every 2 s.
+        try { await Harness.Until(() => pane.LiveConnection.World && !pane.LiveConnection.Loading, 90, pane.RefreshConnectionAsync, 2000); }
+        catch (TimeoutException) { throw new TimeoutException($"not in the world: {pane.LiveConnection.Phase} · {pane.StatusText}"); }
+        return pane;
+    }
+
+    internal static Task<System.Text.Json.Nodes.JsonNode> SetBagAsync(string user, int gold) =>
+        Harness.GameAdminAsync("account?user=" + user, "{\"gold\":" + gold + ",\"capacity\":10,\"drops\":false,\"items\":[" +
+            "{\"itemId\":501,\"name\":\"Kiếm\",\"kind\":\"equipment\",\"price\":40},{\"itemId\":502,\"name\":\"Giáp\",\"kind\":\"equipment\",\"price\":40}," +
+            "{\"itemId\":503,\"name\":\"Mũ\",\"kind\":\"equipment\",\"price\":40},{\"itemId\":504,\"name\":\"Nhẫn quý\",\"kind\":\"equipment\",\"price\":90,\"protected\":true}," +
+            "{\"itemId\":505,\"name\":\"Ấn\",\"kind\":\"equipment\",\"price\":90,\"locked\":true},{\"itemId\":1001,\"kind\":\"potion\",\"count\":5}]}");
+
+    internal static async Task<System.Text.Json.Nodes.JsonNode> AccountAsync(string user) =>
+        (await Harness.GameAdminAsync("state"))["accounts"]!.AsArray().First(a => (string?)a!["user"] == user)!;
+
+    internal static int Count(System.Text.Json.Nodes.JsonNode account, int itemId) =>
+        account["items"]!.AsArray().Where(i => (int)i!["itemId"]! == itemId).Sum(i => (int)i!["count"]!);
 }
