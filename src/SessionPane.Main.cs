@@ -47,9 +47,8 @@ public sealed partial class SessionPane
     {
         Profile = profile;
         Page = new Panel { Dock = DockStyle.Fill, BackColor = Bg, ForeColor = StudioTheme.Text, Text = profile.Label };
-        _placeholder = StudioTheme.Label("Chưa mở game · bấm Hiện để mở phiên của " + profile.Label, 11, false, StudioTheme.Muted);
-        _placeholder.Dock = DockStyle.Fill;
-        ((Label)_placeholder).TextAlign = ContentAlignment.MiddleCenter;
+        // The welcome artwork stands where the game will be until the session opens.
+        _placeholder = new WelcomeArtwork { Dock = DockStyle.Fill, BackColor = Bg };
         _memoryLabel = StudioTheme.Label("RAM WebView2: —", 9, false, Color.LightSteelBlue);
         _memoryLabel.Dock = DockStyle.Bottom;
         var actions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = StudioTheme.Surface, Padding = new(4) };
@@ -64,6 +63,7 @@ public sealed partial class SessionPane
         Add("Check IP", async (_, _) => await CheckExitIpAsync(), 90);
         Add("Proxy…", (_, _) => ConfigureRequested?.Invoke(), 80);
         Add("CPU nền…", (_, _) => EditBackgroundCpuLimit(), 95);
+        Add("RAM thấp", (_, _) => ToggleLowMemory(), 90);
         Add("RAM 170 MB", (_, _) => SetRam250(!Profile.ExperimentalRam250), 110);
         Add("Bán đồ…", async (_, _) => await EditAutoSaleAsync(), 85);
         Add("Tiếp tế NPC…", async (_, _) => await EditSupplyAsync(), 115);
