@@ -63,6 +63,8 @@ public sealed partial class SessionPane
         Add("Check IP", async (_, _) => await CheckExitIpAsync(), 90);
         Add("Proxy…", (_, _) => ConfigureRequested?.Invoke(), 80);
         Add("CPU nền…", (_, _) => EditBackgroundCpuLimit(), 95);
+        Add("Nền nhẹ 3D", (_, _) => SetBackgroundCpuSaver(!Profile.BackgroundCpuSaver, true), 100);
+        Add("Giữ nhịp Auto", (_, _) => SetBackgroundAutoPriority(!Profile.BackgroundAutoPriority, true), 115);
         Add("RAM thấp", (_, _) => ToggleLowMemory(), 90);
         Add("RAM 170 MB", (_, _) => SetRam250(!Profile.ExperimentalRam250), 110);
         Add("Bán đồ…", async (_, _) => await EditAutoSaleAsync(), 85);
