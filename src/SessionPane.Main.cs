@@ -68,6 +68,7 @@ public sealed partial class SessionPane
         Add("RAM thấp", (_, _) => ToggleLowMemory(), 90);
         Add("RAM 170 MB", (_, _) => SetRam250(!Profile.ExperimentalRam250), 110);
         Add("Bán đồ…", async (_, _) => await EditAutoSaleAsync(), 85);
+        Add("Auto bán bật/tắt", (_, _) => SetWorkerSaleToggle(!Profile.AutoSellEquipment), 135);
         Add("Tiếp tế NPC…", async (_, _) => await EditSupplyAsync(), 115);
         Add("Kế hoạch tiếp tế", (_, _) => MessageBox.Show(Page.FindForm(),
             NpcSupplyPlanner.Explain(Profile.Supply, null, null), "Kế hoạch tiếp tế · " + Profile.Label), 135);
