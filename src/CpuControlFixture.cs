@@ -415,6 +415,8 @@ internal static class SessionWorker
                     }
                     catch (Exception ex)
                     {
+                        // The failed start's own state (its IP check) reaches the card first.
+                        await SendStateAsync();
                         try
                         {
                             await WriteAsync(new WorkerMessage { Kind = "error",

@@ -353,7 +353,8 @@ public sealed partial class SessionPane
         PeakPrivateMemoryMb = Math.Max(PeakPrivateMemoryMb, PrivateMemoryMb);
         AppliedCpuLimitPercent = state.AppliedCpu;
         RemoteCpuGroupCount = state.JobProcesses;
-        if (state.ExitIp.Length > 0 && state.ExitIp != ExitIp)
+        // A new check is reserved again, so a restarted account reclaims or conflicts as it should.
+        if (state.ExitIp.Length > 0 && (state.ExitIp != ExitIp || state.IpChecked != ExitIpCheckedUtc))
         {
             // The registry of exit IPs lives in the main window, so the reservation is made here.
             var conflict = ReserveExitIp?.Invoke(this, state.ExitIp);
@@ -500,7 +501,7 @@ public sealed partial class SessionPane
         {
             if (cancel.IsCancellationRequested && _ipProbeCancellation != cancel) return;
             ExitIpCheckedUtc = DateTime.UtcNow;
-            ExitIpStatus = "IP: lỗi kiểm tra (" + (ex is FormatException ? ex.Message : ex.GetType().Name) + ")";
+            ExitIpStatus = "IP: lỗi kiểm tra (" + (ex is FormatException or InvalidOperationException ? ex.Message : ex.GetType().Name) + ")";
         }
         NotifyChanged();
     }

@@ -46,6 +46,19 @@ public class SessionTests
     });
 
     [Fact]
+    public void AnExitIpHeldByAnotherAccountIsAConflict()
+    {
+        var registry = new ExitIpRegistry();
+        Assert.True(registry.TryReserve("a", "Acc A", "127.0.0.1", out _));
+        Assert.True(registry.TryReserve("a", "Acc A", "127.0.0.1", out _));
+        Assert.False(registry.TryReserve("b", "Acc B", " ::ffff:127.0.0.1 ", out var conflict));
+        Assert.Equal("Acc A", conflict);
+        registry.Release("a");
+        Assert.True(registry.TryReserve("b", "Acc B", "127.0.0.1", out _));
+        Assert.Throws<FormatException>(() => registry.TryReserve("c", "Acc C", "không phải IP", out _));
+    }
+
+    [Fact]
     public void AWorkerProcessReportsItsSession() => Harness.Ui(async () =>
     {
         var states = new List<WorkerMessage>();
