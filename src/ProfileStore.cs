@@ -13,8 +13,8 @@ public static class ProfileStore
     private const string DataFolder = "MelriRixCommercial";
     private const string StoreMutexPrefix = $@"Local\MelriRixCommercial.ProfileStore.";
     /// <summary>
-    /// The name ends with the user's SID, so only sessions of the same user contend. If there is no
-    /// SID, the name is the prefix alone.
+    /// The name ends with the user's SID (off Windows, the user name), so only sessions of the same
+    /// user contend. If there is no SID, the name is the prefix alone.
     /// </summary>
     private static readonly Mutex StoreMutex = new(false, StoreMutexPrefix + (IsWindows ? WindowsIdentity.GetCurrent().User?.Value : Environment.UserName));
     private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
