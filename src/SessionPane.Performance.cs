@@ -1,5 +1,4 @@
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 
@@ -54,29 +53,17 @@ public sealed partial class SessionPane
         catch (Win32Exception ex) { Ram250Status = $"RAM170: lỗi ({ex.NativeErrorCode})"; }
     }
 
-    public void SetBackgroundCpuSaver(bool enabled, bool persist)
-    {
-        if (_remoteSession != null)
-        {
-            SendWorkerCommand("saver", enabled, persist);
-            Profile.BackgroundCpuSaver = enabled;
-            return;
-        }
-        Profile.BackgroundCpuSaver = enabled;
-        SaveProfileOption(persist, "nền nhẹ");
-        _ = RefreshPerformanceStatusAsync();
-    }
+    public void SetBackgroundCpuSaver(bool enabled, bool persist) =>
+        SetBackgroundOption("saver", enabled, persist, () => Profile.BackgroundCpuSaver = enabled, "nền nhẹ");
 
-    public void SetBackgroundAutoPriority(bool enabled, bool persist)
+    public void SetBackgroundAutoPriority(bool enabled, bool persist) =>
+        SetBackgroundOption("auto-priority", enabled, persist, () => Profile.BackgroundAutoPriority = enabled, "giữ nhịp Auto");
+
+    private void SetBackgroundOption(string kind, bool enabled, bool persist, Action set, string option)
     {
-        if (_remoteSession != null)
-        {
-            SendWorkerCommand("auto-priority", enabled, persist);
-            Profile.BackgroundAutoPriority = enabled;
-            return;
-        }
-        Profile.BackgroundAutoPriority = enabled;
-        SaveProfileOption(persist, "giữ nhịp Auto");
+        set();
+        if (_remoteSession != null) { SendWorkerCommand(kind, enabled, persist); return; }
+        SaveProfileOption(persist, option);
         _ = RefreshPerformanceStatusAsync();
     }
 
