@@ -18,9 +18,7 @@ internal sealed class ExitIpRegistry
     internal bool TryReserve(string id, string label, string raw, out string conflict)
     {
         var ip = Normalize(raw);
-        // Another account already leaving from the same IP is a conflict; its label is the answer.
-        conflict = _leases.Where(l => l.Key != id && l.Value.Ip == ip).Select(l => l.Value.Label).FirstOrDefault() ?? "";
-        if (conflict.Length > 0) return false;
+        conflict = "";
         _leases[id] = (ip, label);
         return true;
     }

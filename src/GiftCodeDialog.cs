@@ -146,7 +146,7 @@ namespace DravaLia
         }
 
         private void StopScheduling()
-        { _cancel?.Cancel();SyncButtons();_note.Text="Đã yêu cầu dừng; chỉ chờ mã đang gửi trả kết quả, không gửi thêm mã."; }
+        { _note.Text="Đã yêu cầu dừng; chỉ chờ mã đang gửi trả kết quả, không gửi thêm mã.";_cancel?.Cancel();SyncButtons(); }
 
         private async Task RunAsync(bool all)
         {

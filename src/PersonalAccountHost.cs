@@ -22,6 +22,12 @@ internal static class PersonalAccountHost
         // This session-local mutex allows one window per profile. A second launch only shows a
         // message and returns.
         using var mutex = new Mutex(true, "Local\\MelriRix.PersonalAccount." + profileId, out bool own);
+        // Off Windows the mutex holds only inside this process; a byte-range lock on a file, as
+        // ProfileStore takes, keeps out a second process.
+        FileStream? held = null;
+        try { if (own && !ProfileStore.IsWindows) held = ProfileStore.LockFile("personal." + profileId + ".lock", 0); }
+        catch (IOException) { own = false; }
+        using var fileLock = held;
         if (!own)
         {
             MessageBox.Show("Cửa sổ khôi phục của tài khoản này đang mở.");

@@ -17,7 +17,7 @@ public static class ProfileStore
     /// user contend. If there is no SID, the name is the prefix alone.
     /// </summary>
     private static readonly Mutex StoreMutex = new(false, StoreMutexPrefix + (IsWindows ? WindowsIdentity.GetCurrent().User?.Value : Environment.UserName));
-    private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+    internal static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
     /// <summary>
     /// Mono has no SID (WindowsIdentity.User throws) and its named mutexes are process-local, so
     /// there the outermost lease also holds a byte-range lock on profiles.lock, which excludes other
@@ -47,12 +47,12 @@ public static class ProfileStore
         return new StoreLease();
     }
 
-    private static FileStream LockFile()
+    internal static FileStream LockFile(string name = "profiles.lock", int seconds = 10)
     {
         Directory.CreateDirectory(Root);
-        var file = new FileStream(Path.Combine(Root, "profiles.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-        // Like the mutex, waits at most ten seconds.
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
+        var file = new FileStream(Path.Combine(Root, name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        // Like the mutex, waits at most ten seconds unless told otherwise.
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(50))
         {
             try { file.Lock(0, 1); return file; }
             catch (IOException) when (DateTime.UtcNow < deadline) { }

@@ -269,12 +269,13 @@ public sealed partial class SessionPane
             ForeColor = StudioTheme.Text, Font = new("Segoe UI", 9), StartPosition = FormStartPosition.CenterScreen
         };
         _window.Controls.Add(Page);
-        // In the main process the window only hides; a worker or a personal window ends with it.
+        // A user's close keeps the session: the main process only hides the window, a worker or a
+        // personal window runs on in the background as "Chạy nền" does. Other closes still close.
         _window.FormClosing += (_, e) =>
         {
-            if (IsDedicatedWorker || e.CloseReason != CloseReason.UserClosing) return;
+            if (e.CloseReason != CloseReason.UserClosing) return;
             e.Cancel = true;
-            _window.Hide();
+            if (IsDedicatedWorker) HideGame(); else _window.Hide();
         };
         return _window;
     }

@@ -570,7 +570,7 @@ public sealed partial class SessionPane
              () => _connectionJournal?.Info ?? Connection,
              () => _connectionJournal?.Events ?? new ConnectionJournal(
                  ConnectionFile(Profile)).Events,
-             () => _connectionJournal?.Clear());
+             () => (_connectionJournal ?? new ConnectionJournal(ConnectionFile(Profile))).Clear());
         dialog.ShowDialog(Page.FindForm());
     }
 

@@ -19,6 +19,10 @@
     return true;
   };
   const resumable = v => v.screen === 'disconnected' && (v.reason === 'drop' || v.reason === 'network');
+  // The game's world client: live from entering the world on, and kept through a world exit to the
+  // channel menu. The login, channel and character screens, a drop and a reconnect have none, so
+  // the program takes none of them for a stalled client.
+  const live = v => v.screen === 'world' || v.screen === 'entering-world' || !!v.exit;
 
   function phase(v) {
     switch (v.screen) {
@@ -49,7 +53,7 @@
       ServerId: v.server || '',
       World: world,
       Loading: world && !!v.loading,
-      ClientPresent: !!game,
+      ClientPresent: !!game && live(v),
       ModuleFailed: moduleFailed,
       BootFailed: !!v.bootFailed,
       NativeBusy: v.screen === 'reconnecting' || v.screen === 'server-select' && !!v.channelsLoading,

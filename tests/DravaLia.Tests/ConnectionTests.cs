@@ -64,11 +64,22 @@ public class ConnectionTests
             await Harness.Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Controls.Find("connectionEvents", true).Length > 0)) != null, 10);
             var list = (ListView)dialog!.Controls.Find("connectionEvents", true)[0];
             Assert.Contains(list.Items.Cast<ListViewItem>(), i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == "disconnect"));
+            // Normal login, channel and character screens are no stalled client: nothing was reloaded.
+            Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == "reload"));
             dialog.Close();
-            new ConnectionJournal(SessionPane.ConnectionFile(pane.Profile)).Clear();
-            Assert.Empty(new ConnectionJournal(SessionPane.ConnectionFile(pane.Profile)).Events);
         }
         finally { Harness.Stop(pane); }
+        // A stopped account's history clears the journal file that it lists.
+        var stopped = new SessionPane(pane.Profile);
+        _ = stopped.Page.Handle;
+        stopped.Page.BeginInvoke(new Action(stopped.ShowConnectionHistory));
+        Form? history = null;
+        await Harness.Until(() => (history = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Controls.Find("connectionEvents", true).Length > 0)) != null, 10);
+        var clear = history!.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text == "Xóa nhật ký");
+        history.BeginInvoke(new Action(clear.PerformClick));
+        await Window.AnswerAsync(DialogResult.Yes);
+        history.Close();
+        Assert.Empty(new ConnectionJournal(SessionPane.ConnectionFile(pane.Profile)).Events);
     });
 
     [Fact]

@@ -17,7 +17,7 @@ public class SessionTests
                 Assert.True(pane.IsStarted);
                 Assert.True(pane.BrowserProcessId > 0);
                 // The game page runs the injected connection script.
-                await Harness.Until(() => pane.LiveConnection.ClientPresent, 30, pane.RefreshConnectionAsync);
+                await Harness.Until(() => pane.LiveConnection.Phase == "login", 30, pane.RefreshConnectionAsync);
             }
             Assert.Equal("127.0.0.1", direct.ExitIp);
             Assert.Equal("127.0.0.5", proxied.ExitIp);
@@ -25,6 +25,9 @@ public class SessionTests
             Assert.True(direct.IsHidden);
             direct.ShowGame();
             Assert.False(direct.IsHidden);
+            // The X on the account's own window runs it in the background and keeps the session.
+            direct.Page.FindForm()!.Close();
+            Assert.True(direct.IsStarted && direct.IsHidden);
         }
         finally { Harness.Stop(direct); Harness.Stop(proxied); }
         Assert.False(direct.IsStarted);
@@ -46,15 +49,13 @@ public class SessionTests
     });
 
     [Fact]
-    public void AnExitIpHeldByAnotherAccountIsAConflict()
+    public void AccountsMayShareAnExitIpThatMustBeAnIp()
     {
         var registry = new ExitIpRegistry();
         Assert.True(registry.TryReserve("a", "Acc A", "127.0.0.1", out _));
-        Assert.True(registry.TryReserve("a", "Acc A", "127.0.0.1", out _));
-        Assert.False(registry.TryReserve("b", "Acc B", " ::ffff:127.0.0.1 ", out var conflict));
-        Assert.Equal("Acc A", conflict);
-        registry.Release("a");
-        Assert.True(registry.TryReserve("b", "Acc B", "127.0.0.1", out _));
+        Assert.True(registry.TryReserve("b", "Acc B", " ::ffff:127.0.0.1 ", out var conflict));
+        Assert.Equal("", conflict);
+        Assert.Equal("127.0.0.1", ExitIpRegistry.Normalize(" ::ffff:127.0.0.1 "));
         Assert.Throws<FormatException>(() => registry.TryReserve("c", "Acc C", "không phải IP", out _));
     }
 
