@@ -259,6 +259,9 @@ public sealed partial class SessionPane
 
         StopSilently();
         SetStatus("Đã ngừng phiên");
+        // A worker or personal window runs until its window goes, so the stop ends that process,
+        // as the card's "Đóng" does.
+        if (IsDedicatedWorker) DisposeAccountWindow();
     }
 
     public void StopSilently()

@@ -28,6 +28,15 @@ public class SessionTests
             // The X on the account's own window runs it in the background and keeps the session.
             direct.Page.FindForm()!.Close();
             Assert.True(direct.IsStarted && direct.IsHidden);
+            // Its "Đóng" asks first; a yes ends the session and the window the worker runs on.
+            var stop = direct.Page.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Đóng");
+            direct.Page.BeginInvoke(new Action(stop.PerformClick));
+            await Window.AnswerAsync(DialogResult.No);
+            Assert.True(direct.IsStarted);
+            direct.Page.BeginInvoke(new Action(stop.PerformClick));
+            await Window.AnswerAsync(DialogResult.Yes);
+            Assert.False(direct.IsStarted);
+            Assert.Null(direct.Page.FindForm());
         }
         finally { Harness.Stop(direct); Harness.Stop(proxied); }
         Assert.False(direct.IsStarted);
