@@ -354,8 +354,7 @@ public sealed partial class SessionPane
         PeakPrivateMemoryMb = Math.Max(PeakPrivateMemoryMb, PrivateMemoryMb);
         AppliedCpuLimitPercent = state.AppliedCpu;
         RemoteCpuGroupCount = state.JobProcesses;
-        // A new check is reserved again, so a restarted account reclaims or conflicts as it should.
-        if (state.ExitIp.Length > 0 && (state.ExitIp != ExitIp || state.IpChecked != ExitIpCheckedUtc))
+        if (state.ExitIp.Length > 0 && state.ExitIp != ExitIp)
         {
             // The registry of exit IPs lives in the main window, so the reservation is made here.
             var conflict = ReserveExitIp?.Invoke(this, state.ExitIp);
