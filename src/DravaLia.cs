@@ -127,13 +127,17 @@ internal sealed class Socks5HttpBridge : IDisposable
         {
             var uri = new Uri(first[1]);
             // The upstream server gets an origin-form request line with the original method and
-            // HTTP version.
+            // HTTP version. The tunnel below is raw, so it carries this one request: the server is
+            // asked to close after it (an upgrade keeps its own Connection header), and the browser
+            // sends its next request, maybe for another host, on a new connection.
             var path = uri.PathAndQuery.Length == 0 ? "/" : uri.PathAndQuery;
+            var upgrade = request.IndexOf("\r\nUpgrade:", StringComparison.OrdinalIgnoreCase) >= 0;
             var headers = new StringBuilder();
             headers.Append(first[0]).Append(' ').Append(path).Append(' ').Append(first[2]).Append("\r\n");
             foreach (var line in request[(lf + 2)..].Split("\r\n", StringSplitOptions.RemoveEmptyEntries))
-                if (!line.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase)) headers.Append(line).Append("\r\n");
-            headers.Append("\r\n");
+                if (!line.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase) &&
+                    (upgrade || !line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase))) headers.Append(line).Append("\r\n");
+            headers.Append(upgrade ? "\r\n" : "Connection: close\r\n\r\n");
             await serverStream.WriteAsync(Encoding.Latin1.GetBytes(headers.ToString()), deadline.Token);
         }
         // The tunnel is linked only to the shutdown token, not to the 20-second deadline.

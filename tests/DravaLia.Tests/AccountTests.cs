@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+
 namespace DravaLia.Tests;
 
 public class AccountTests
@@ -53,6 +56,37 @@ public class AccountTests
         Assert.False(http.TransportOk);
         Assert.Contains("407", http.Message);
         Assert.False(ProxyDiagnostics.TestAsync(Proxied("socks5", "127.0.0.5", 1081, "demo", "wrong")).GetAwaiter().GetResult().TransportOk);
+    }
+
+    [Fact]
+    public async Task TheProxyBridgeSendsEachPlainRequestToItsOwnHost()
+    {
+        // Two plain-HTTP hosts that keep connections alive, each answering with the port it was reached on.
+        using var origin = new HttpListener();
+        var ports = new int[2];
+        for (int i = 0; i < ports.Length; i++)
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start(); ports[i] = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            origin.Prefixes.Add($"http://*:{ports[i]}/");
+        }
+        origin.Start();
+        _ = Task.Run(async () =>
+        {
+            while (origin.IsListening)
+            {
+                var context = await origin.GetContextAsync();
+                var body = System.Text.Encoding.ASCII.GetBytes(context.Request.LocalEndPoint.Port.ToString());
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+        using var bridge = new Socks5HttpBridge(Proxied("socks5", "127.0.0.4", 1080));
+        using var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:" + bridge.LocalPort) });
+        // Loopback addresses would bypass the proxy; the stand-in names map to this machine.
+        var hosts = new[] { "play.melririx.com", "ip.echo.example" };
+        for (int i = 0; i < 4; i++)
+            Assert.Equal(ports[i % 2].ToString(), await client.GetStringAsync($"http://{hosts[i % 2]}:{ports[i % 2]}/"));
     }
 
     [Fact]
