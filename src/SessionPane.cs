@@ -219,8 +219,13 @@ public sealed partial class SessionPane
                     }
                 }
             }
-            else LiveConnection = JsonSerializer.Deserialize<ConnectionSnapshot>(raw) ?? new();
-            if (LiveConnection.World) _connectionWorldSinceUtc = DateTime.UtcNow;
+            else
+            {
+                LiveConnection = JsonSerializer.Deserialize<ConnectionSnapshot>(raw) ?? new();
+                // Only a snapshot from the page moves the last in-world sighting, so the stand-in
+                // state above ends 20 s after it.
+                if (LiveConnection.World) _connectionWorldSinceUtc = DateTime.UtcNow;
+            }
             var state = LiveConnection;
             // The block reason is chosen in a fixed order: module/boot failure, then asset
             // refusal, page failure, credentials/verification, pause, and otherwise "stalled". A
@@ -264,7 +269,8 @@ public sealed partial class SessionPane
                 {
                     if (_connectionModuleSinceUtc == default)
                         _connectionModuleSinceUtc = now;
-                    if (++_connectionReloadAttempts <= 2)
+                    // HardReloadConnectionAsync counts the attempt, so two reloads run.
+                    if (_connectionReloadAttempts < 2)
                         await HardReloadConnectionAsync(core, false);
                 }
                 else

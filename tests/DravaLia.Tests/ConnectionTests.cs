@@ -83,6 +83,32 @@ public class ConnectionTests
     });
 
     [Fact]
+    public void ASilentOrStuckClientIsRecovered() => Harness.Ui(async () =>
+    {
+        var user = Harness.UniqueUser("stall");
+        var pane = await Game.EnterAsync(Harness.Account(user, user));
+        var core = pane.Page.Controls.OfType<WebView2>().Single().CoreWebView2!;
+        try
+        {
+            // A page that stops reporting counts as in the world for 20 s after the last report, not for ever.
+            await core.ExecuteScriptAsync("window.__ylConnection.snapshot = () => null");
+            await pane.RefreshConnectionAsync();
+            Assert.True(pane.LiveConnection.World);
+            await Harness.Until(() => !pane.LiveConnection.World, 40, pane.RefreshConnectionAsync, 2000);
+            // A client stuck loading outside the world gets two hard reloads, counted 1/2 and 2/2.
+            const string stuck = "sessionStorage.loads = +(sessionStorage.loads || 0) + 1; " +
+                "window.__ylConnection.snapshot = () => ({ Phase: 'loading', ClientPresent: true })";
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(stuck);
+            await core.ExecuteScriptAsync(stuck);
+            await pane.RefreshConnectionAsync();
+            Assert.Equal("Đang tải mới game, bỏ qua cache (1/2)", pane.StatusText);
+            for (int i = 0; i < 4; i++) { await Task.Delay(2500); await pane.RefreshConnectionAsync(); }
+            Assert.Equal("\"3\"", await core.ExecuteScriptAsync("sessionStorage.loads"));
+        }
+        finally { Harness.Stop(pane); }
+    });
+
+    [Fact]
     public void AWrongPasswordShowsTheCredentialsStatus() => Harness.Ui(async () =>
     {
         var user = Harness.UniqueUser("bad");
