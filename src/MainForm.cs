@@ -304,8 +304,10 @@ namespace DravaLia
             Shown += (_, _) =>
             {
                 // Profiles load on Shown rather than in the constructor, so the window handle
-                // exists; QueueFooterRefresh drops requests made before that.
-                foreach (var saved in ProfileStore.Load()) AddProfileTab(saved);
+                // exists; QueueFooterRefresh drops requests made before that. A profile file that
+                // can't be read ends the start, so no later save writes an empty list over it.
+                try { foreach (var saved in ProfileStore.Load()) AddProfileTab(saved); }
+                catch (IOException ex) { MessageBox.Show(this, ex.Message, "Danh sách tài khoản"); ExitCompletely(); return; }
                 UpdateFooter();
             };
             _timer.Tick += (_, _) =>

@@ -13,7 +13,9 @@ internal static class PersonalAccountHost
         {
             return;
         }
-        var profileData = ProfileStore.Load();
+        List<AccountProfile> profileData;
+        try { profileData = ProfileStore.Load(); }
+        catch (IOException ex) { MessageBox.Show(ex.Message); return; }
         var profile = profileData.SingleOrDefault(p => p.Id == profileId);
         if (profile is null)
         {

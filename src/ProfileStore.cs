@@ -70,7 +70,8 @@ public static class ProfileStore
     {
         using (LockStore())
         {
-        // A missing file gives an empty list; any failure below does the same.
+        // A missing file gives an empty list. A file that is there but can't be read fails the
+        // call, so no caller takes it for an empty list and saves that over the stored profiles.
         if (!File.Exists(FilePath)) return [];
         try
         {
@@ -106,9 +107,9 @@ public static class ProfileStore
             }
             return loaded;
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not IOException)
         {
-            return [];
+            throw new IOException("Không đọc được " + FilePath + ": " + ex.Message, ex);
         }
         }
     }

@@ -31,6 +31,25 @@ public class AccountTests
     }
 
     [Fact]
+    public void AProfileFileThatCannotBeReadIsNotWrittenOver() => Harness.Ui(async () =>
+    {
+        ProfileStore.Save(new[] { new AccountProfile { Label = "kept" } });
+        var damaged = File.ReadAllText(ProfileStore.FilePath).TrimEnd().TrimEnd(']');
+        File.WriteAllText(ProfileStore.FilePath, damaged);
+        try
+        {
+            Assert.Throws<IOException>(() => ProfileStore.UpdateOne(new AccountProfile { Label = "new" }));
+            // The main window says so and ends its start instead of showing no accounts.
+            var form = new MainForm();
+            SynchronizationContext.Current!.Post(_ => form.Show(), null);
+            Assert.StartsWith("Không đọc được", await Window.AnswerAsync(DialogResult.OK));
+            await Harness.Until(() => form.IsDisposed, 10);
+            Assert.Equal(damaged, File.ReadAllText(ProfileStore.FilePath));
+        }
+        finally { File.Delete(ProfileStore.FilePath); }
+    });
+
+    [Fact]
     public void ImportKeepsExistingAccountsAndAddsTheRestOnTheDirectNetwork()
     {
         var invalid = new List<int>();
