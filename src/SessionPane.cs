@@ -222,7 +222,7 @@ public sealed partial class SessionPane
             else
             {
                 LiveConnection = JsonSerializer.Deserialize<ConnectionSnapshot>(raw) ?? new();
-                // Only a snapshot from the page moves the last in-world sighting, so the stand-in
+                // Only a snapshot from the page moves the last in-world sighting, so the short-gap
                 // state above ends 20 s after it.
                 if (LiveConnection.World) _connectionWorldSinceUtc = DateTime.UtcNow;
             }
