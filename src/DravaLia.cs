@@ -95,7 +95,7 @@ internal sealed class Socks5HttpBridge : IDisposable
         deadline.CancelAfter(TimeSpan.FromSeconds(20));
         var clientStream = client.GetStream();
         // Latin1 maps each byte to one char and back. Header bytes above 127 therefore survive the
-        // round trip at line 127 unchanged.
+        // round trip unchanged.
         var request = Encoding.Latin1.GetString(await ReadHeadersAsync(clientStream, deadline.Token));
         var lf = request.IndexOf("\r\n", StringComparison.Ordinal);
         if (lf < 0) return;

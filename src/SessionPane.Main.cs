@@ -208,6 +208,7 @@ public sealed partial class SessionPane
         }
     }
 
+    /// <summary>The environment and WebView steps shared by the game start and the CPU fixture.</summary>
     private async Task<CoreWebView2> CreateBrowserAsync(string dataFolder, string arguments)
     {
         _environment = await CoreWebView2Environment.CreateAsync(null, dataFolder,

@@ -193,7 +193,6 @@ public sealed partial class SessionPane
         _windowCloaked = cloaked;
     }
 
-    /// <summary>The environment and WebView steps shared by the game start and the CPU fixture.</summary>
     /// <summary>
     /// The worker's fixture mode: a browser with no proxy and its own temporary data folder runs a
     /// local busy page; the pulses it counts show how far the CPU cap slows it.
