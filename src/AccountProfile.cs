@@ -33,7 +33,8 @@ public sealed class AccountProfile
     public bool BackgroundSkipScreenDraws { get; set; }
     public bool BackgroundCpuSaver { get; set; }
     public bool LowMemoryWhenHidden { get; set; }
-    public bool ExperimentalRam250 { get; set; }
+    // The 170 MB budget; profiles.json keeps the flag's earlier name.
+    [JsonPropertyName("ExperimentalRam250")] public bool ExperimentalRam170 { get; set; }
     public bool AutoSellEquipment { get; set; }
     public bool SellProtectedEquipment { get; set; }
     public bool SaleEcoMode { get; set; }

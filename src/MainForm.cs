@@ -250,7 +250,7 @@ namespace DravaLia
         /// Epoch counters for the bulk RAM toggles. A newer call increments the counter, and an
         /// older loop still running stops at its next step.
         /// </summary>
-        private int _ram250BatchEpoch;
+        private int _ram170BatchEpoch;
         private int _lowMemoryBatchEpoch;
         private GiftCodeDialog? _giftCodesDialog;
         private Form? _launcher;
@@ -735,7 +735,7 @@ namespace DravaLia
             profile.BackgroundAutoPriority = source.BackgroundAutoPriority;
             profile.BackgroundSkipScreenDraws = source.BackgroundSkipScreenDraws;
             profile.LowMemoryWhenHidden = source.LowMemoryWhenHidden;
-            profile.ExperimentalRam250 = source.ExperimentalRam250;
+            profile.ExperimentalRam170 = source.ExperimentalRam170;
             profile.Supply = source.Supply;
             // The old exit IP reservation is released and the status reset; the next start checks
             // the IP again through the new settings.
@@ -899,10 +899,10 @@ namespace DravaLia
             menu.Items.Add("Tài khoản / mật khẩu · tab đã chọn…", null, async (_, _) => { if (SelectedSession() is { } p) await p.EditGameLoginAsync(); });
             menu.Items.Add("Sửa tải / nối lại · tab đã chọn", null, async (_, _) => { if (SelectedSession() is { } p) await p.RetryConnectionAsync(); });
             menu.Items.Add("Nhật ký mất kết nối / PT · tab đã chọn…", null, (_, _) => SelectedSession()?.ShowConnectionHistory());
-            menu.Items.Add("Bật ép RAM 170 MB · tab đã chọn (thử nghiệm)", null, (_, _) => SelectedSession()?.SetRam250(true));
-            menu.Items.Add("Tắt ép RAM 170 MB · tab đã chọn", null, (_, _) => SelectedSession()?.SetRam250(false));
-            menu.Items.Add("Bật ép RAM 170 MB · tất cả (thử nghiệm)", null, (_, _) => SetAllRam250(true));
-            menu.Items.Add("Tắt ép RAM 170 MB · tất cả", null, (_, _) => SetAllRam250(false));
+            menu.Items.Add("Bật ép RAM 170 MB · tab đã chọn (thử nghiệm)", null, (_, _) => SelectedSession()?.SetRam170(true));
+            menu.Items.Add("Tắt ép RAM 170 MB · tab đã chọn", null, (_, _) => SelectedSession()?.SetRam170(false));
+            menu.Items.Add("Bật ép RAM 170 MB · tất cả (thử nghiệm)", null, (_, _) => SetAllRam170(true));
+            menu.Items.Add("Tắt ép RAM 170 MB · tất cả", null, (_, _) => SetAllRam170(false));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Hủy mở hàng loạt", null, (_, _) => CancelBatch());
             menu.Items.Add("Xuất báo cáo RAM", null, (_, _) => ExportDiagnostics());
@@ -1031,11 +1031,11 @@ namespace DravaLia
         /// 75 ms apart with persist false so panes do not save again. A newer call abandons this
         /// loop, and the newer call has already overwritten the flags.
         /// </summary>
-        private async void SetAllRam250(bool enabled, bool persist = true)
+        private async void SetAllRam170(bool enabled, bool persist = true)
         {
-            int epoch = ++_ram250BatchEpoch;
+            int epoch = ++_ram170BatchEpoch;
             var panes = _sessions.ToArray();
-            foreach (var pane in panes) pane.Profile.ExperimentalRam250 = enabled;
+            foreach (var pane in panes) pane.Profile.ExperimentalRam170 = enabled;
             // No save when the list is empty. If the save fails, the error is shown and the in-app
             // change still goes ahead.
             if (persist && _sessions.Count > 0)
@@ -1048,14 +1048,14 @@ namespace DravaLia
             }
             foreach (var pane in panes)
             {
-                if (IsDisposed || epoch != _ram250BatchEpoch) return;
-                if (_sessions.Contains(pane)) pane.SetRam250(enabled, false);
+                if (IsDisposed || epoch != _ram170BatchEpoch) return;
+                if (_sessions.Contains(pane)) pane.SetRam170(enabled, false);
                 await Task.Delay(75);
             }
             if (!IsDisposed) UpdateFooter();
         }
         /// <summary>
-        /// Same pattern as SetAllRam250, for the low-memory-when-hidden flag.
+        /// Same pattern as SetAllRam170, for the low-memory-when-hidden flag.
         /// </summary>
         private async void SetAllLowMemory(bool enabled, bool persist = true)
         {

@@ -55,7 +55,7 @@ internal sealed class ProxyDialog : Form
         _priority = Check("priority", "Giữ nhịp Auto nền (vẫn giới hạn CPU)", p.BackgroundAutoPriority);
         _skipDraws = Check("skipDraws", "Giảm vẽ WebGL ra màn hình khi ẩn", p.BackgroundSkipScreenDraws);
         _lowMemory = Check("lowMemory", "RAM thấp khi ẩn", p.LowMemoryWhenHidden);
-        _ram170 = Check("ram170", "Ép RAM 170 MB (thử nghiệm)", p.ExperimentalRam250);
+        _ram170 = Check("ram170", "Ép RAM 170 MB (thử nghiệm)", p.ExperimentalRam170);
         _fpsBoost = Field("Tăng FPS nền (0…5)", new NumericUpDown { Name = "fpsBoost", Minimum = 0, Maximum = 5, Value = Math.Clamp(p.BackgroundFpsBoost, 0, 5), Width = 120 });
         _note = StudioTheme.Label("", 9, color: StudioTheme.Muted);
         _note.Name = "note";
@@ -126,7 +126,7 @@ internal sealed class ProxyDialog : Form
         p.BackgroundAutoPriority = _priority.Checked;
         p.BackgroundSkipScreenDraws = _skipDraws.Checked;
         p.LowMemoryWhenHidden = _lowMemory.Checked;
-        p.ExperimentalRam250 = _ram170.Checked;
+        p.ExperimentalRam170 = _ram170.Checked;
         p.BackgroundFpsBoost = (int)_fpsBoost.Value;
         if (proxy && (p.ProxyHost.Length == 0 || p.ProxyHost.Any(char.IsWhiteSpace) || p.ProxyHost.Contains('/')))
         {

@@ -307,7 +307,7 @@ public sealed partial class SessionPane
         try { SetAccountCloak(false); } catch { }
         _memoryLowApplied = false;
         PerformanceStatusText = "";
-        Ram250Status = Profile.ExperimentalRam250 ? "RAM170: chờ chạy nền" : "";
+        Ram170Status = Profile.ExperimentalRam170 ? "RAM170: chờ chạy nền" : "";
         _placeholder.Visible = true;
         EstimatedMemoryMb = 0;
         PrivateMemoryMb = 0;
@@ -354,7 +354,7 @@ public sealed partial class SessionPane
                 .Distinct()
                 .ToArray();
             ApplyCpuLimit();
-            ApplyRam250();
+            ApplyRam170();
             long workingSetBytes = 0;
             long privateBytes = 0;
             double totalCpuMs = 0;

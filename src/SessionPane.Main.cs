@@ -66,7 +66,7 @@ public sealed partial class SessionPane
         Add("Nền nhẹ 3D", (_, _) => SetBackgroundCpuSaver(!Profile.BackgroundCpuSaver, true), 100);
         Add("Giữ nhịp Auto", (_, _) => SetBackgroundAutoPriority(!Profile.BackgroundAutoPriority, true), 115);
         Add("RAM thấp", (_, _) => ToggleLowMemory(), 90);
-        Add("RAM 170 MB", (_, _) => SetRam250(!Profile.ExperimentalRam250), 110);
+        Add("RAM 170 MB", (_, _) => SetRam170(!Profile.ExperimentalRam170), 110);
         Add("Bán đồ…", async (_, _) => await EditAutoSaleAsync(), 85);
         Add("Auto bán bật/tắt", (_, _) => SetWorkerSaleToggle(!Profile.AutoSellEquipment), 135);
         Add("Tiếp tế NPC…", async (_, _) => await EditSupplyAsync(), 115);
@@ -81,7 +81,7 @@ public sealed partial class SessionPane
         Page.Controls.Add(_memoryLabel);
         Page.Controls.Add(actions);
         Page.Click += (_, _) => Selected?.Invoke();
-        Ram250Status = Profile.ExperimentalRam250 ? "RAM170: chờ chạy nền" : "";
+        Ram170Status = Profile.ExperimentalRam170 ? "RAM170: chờ chạy nền" : "";
         SaleStatusText = Profile.AutoSellEquipment ? "Auto bán: Đã bật · chờ mở game" : "Auto bán: Tắt";
         ExitIpStatus = "IP: chưa kiểm tra";
     }
@@ -95,7 +95,7 @@ public sealed partial class SessionPane
     public string LastPartyStatus { get => Connection.PartyStatus; private set => Connection.PartyStatus = value; }
     public string CpuLimitStatus { get; private set; } = "";
     public string PerformanceStatusText { get; private set; } = "";
-    public string Ram250Status { get; private set; } = "";
+    public string Ram170Status { get; private set; } = "";
     public string StatusText { get; private set; } = "";
     public string SaleStatusText { get; private set; } = "";
     public string BackgroundRecoveryStatus { get; private set; } = "";
@@ -239,7 +239,7 @@ public sealed partial class SessionPane
         }
         ApplyCpuLimit();
         ApplyMemoryTarget(UseLowMemoryInBackground);
-        ApplyRam250();
+        ApplyRam170();
         SetStatus("Đang hiện game");
     }
 
@@ -257,7 +257,7 @@ public sealed partial class SessionPane
         try { SetAccountCloak(true); } catch { }
         ApplyCpuLimit();
         ApplyMemoryTarget(UseLowMemoryInBackground);
-        ApplyRam250();
+        ApplyRam170();
         SetStatus(CpuLimitStatus.Length > 0 ? "Đang chạy nền · " + CpuLimitStatus : "Đang chạy nền");
     }
 
@@ -366,7 +366,7 @@ public sealed partial class SessionPane
         ExitIpCheckedUtc = state.IpChecked;
         _memoryLowApplied = state.MemoryLow;
         CpuLimitStatus = state.CpuStatus;
-        Ram250Status = state.Ram250Status;
+        Ram170Status = state.Ram170Status;
         PerformanceStatusText = state.RenderStatus;
         SaleStatusText = state.SaleStatus;
         _lastProbeUtc = state.LastProbeUtc;
@@ -404,7 +404,7 @@ public sealed partial class SessionPane
         Profile.BackgroundSkipScreenDraws = settings.BackgroundSkipScreenDraws;
         Profile.BackgroundCpuSaver = settings.BackgroundCpuSaver;
         Profile.LowMemoryWhenHidden = settings.LowMemoryWhenHidden;
-        Profile.ExperimentalRam250 = settings.ExperimentalRam250;
+        Profile.ExperimentalRam170 = settings.ExperimentalRam170;
         Profile.AutoSellEquipment = settings.AutoSellEquipment;
         Profile.SellProtectedEquipment = settings.SellProtectedEquipment;
         Profile.SaleEcoMode = settings.SaleEcoMode;
@@ -432,7 +432,7 @@ public sealed partial class SessionPane
         IpStatus = ExitIpStatus,
         MemoryLow = _memoryLowApplied,
         CpuStatus = CpuLimitStatus,
-        Ram250Status = Ram250Status,
+        Ram170Status = Ram170Status,
         RenderStatus = PerformanceStatusText,
         Status = StatusText,
         SaleStatus = SaleStatusText,

@@ -22,35 +22,35 @@ public sealed partial class SessionPane
 
     private bool UseLowMemoryInBackground => Profile.LowMemoryWhenHidden && IsHidden;
 
-    public void SetRam250(bool enabled, bool persist = true)
+    public void SetRam170(bool enabled, bool persist = true)
     {
         if (_remoteSession != null)
         {
-            SendWorkerCommand("ram250", enabled, persist);
-            Profile.ExperimentalRam250 = enabled;
+            SendWorkerCommand("ram170", enabled, persist);
+            Profile.ExperimentalRam170 = enabled;
             return;
         }
-        Profile.ExperimentalRam250 = enabled;
+        Profile.ExperimentalRam170 = enabled;
         SaveProfileOption(persist, "RAM170");
-        ApplyRam250();
-        SetStatus(Ram250Status.Length > 0 ? Ram250Status : "Đã tắt RAM170");
+        ApplyRam170();
+        SetStatus(Ram170Status.Length > 0 ? Ram170Status : "Đã tắt RAM170");
     }
 
     /// <summary>The budget holds only while hidden; the status shows the ceiling read back from the job.</summary>
-    private void ApplyRam250()
+    private void ApplyRam170()
     {
         try
         {
             long ceiling = 0;
             if (_cpuLimiter != null)
             {
-                _cpuLimiter.SetWorkingSetBudget(Profile.ExperimentalRam250 && IsHidden);
+                _cpuLimiter.SetWorkingSetBudget(Profile.ExperimentalRam170 && IsHidden);
                 ceiling = _cpuLimiter.ReadWorkingSetBudget();
             }
-            Ram250Status = ceiling > 0 ? $"RAM170: trần {ceiling / 1_048_576} MB/tiến trình" :
-                Profile.ExperimentalRam250 ? "RAM170: chờ chạy nền" : "";
+            Ram170Status = ceiling > 0 ? $"RAM170: trần {ceiling / 1_048_576} MB/tiến trình" :
+                Profile.ExperimentalRam170 ? "RAM170: chờ chạy nền" : "";
         }
-        catch (Win32Exception ex) { Ram250Status = $"RAM170: lỗi ({ex.NativeErrorCode})"; }
+        catch (Win32Exception ex) { Ram170Status = $"RAM170: lỗi ({ex.NativeErrorCode})"; }
     }
 
     public void SetBackgroundCpuSaver(bool enabled, bool persist) =>

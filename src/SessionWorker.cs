@@ -40,7 +40,7 @@ internal sealed class WorkerState
     public string IpStatus { get; set; } = "";
     public bool MemoryLow { get; set; }
     public string CpuStatus { get; set; } = "";
-    public string Ram250Status { get; set; } = "";
+    public string Ram170Status { get; set; } = "";
     public string RenderStatus { get; set; } = "";
     public string Status { get; set; } = "";
     public string SaleStatus { get; set; } = "";
@@ -113,8 +113,8 @@ internal static class SessionWorker
                 case "ram":
                     // Persist && !fixture means a fixture session never saves its settings.
                     target.SetLowMemory(command.Value, command.Persist && !fixture); break;
-                case "ram250":
-                    target.SetRam250(command.Value, command.Persist && !fixture); break;
+                case "ram170":
+                    target.SetRam170(command.Value, command.Persist && !fixture); break;
                 case "game-login-dialog":
                     if (fixture) break;
                     await target.EditGameLoginAsync(); break;

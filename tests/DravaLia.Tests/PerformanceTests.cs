@@ -28,10 +28,10 @@ public class PerformanceTests
         await remote.SendAsync(new WorkerMessage { Kind = "hide", Value = true });
         await Harness.Until(() => states.Last() is { Hidden: true, AppliedCpu: 2 }, 20);
         Assert.Equal("CPU nền: trần 2%", states.Last().CpuStatus);
-        await remote.SendAsync(new WorkerMessage { Kind = "ram250", Value = true, Persist = false });
-        await Harness.Until(() => states.Last().Ram250Status == "RAM170: trần 170 MB/tiến trình", 20);
-        await remote.SendAsync(new WorkerMessage { Kind = "ram250", Value = false, Persist = false });
-        await Harness.Until(() => states.Last().Ram250Status == "", 20);
+        await remote.SendAsync(new WorkerMessage { Kind = "ram170", Value = true, Persist = false });
+        await Harness.Until(() => states.Last().Ram170Status == "RAM170: trần 170 MB/tiến trình", 20);
+        await remote.SendAsync(new WorkerMessage { Kind = "ram170", Value = false, Persist = false });
+        await Harness.Until(() => states.Last().Ram170Status == "", 20);
         await remote.SendAsync(new WorkerMessage { Kind = "show", Value = true });
         await Harness.Until(() => states.Last() is { Hidden: false, AppliedCpu: 0 }, 20);
         await remote.SendAsync(new WorkerMessage { Kind = "stop" });
