@@ -297,13 +297,13 @@ public sealed partial class SessionPane
             {
                 try
                 {
-                    var raw2 = await core.ExecuteScriptAsync(
+                    var slotReply = await core.ExecuteScriptAsync(
                         "window.__ylSetup?.click(" + target + ")").WaitAsync(TimeSpan.FromSeconds(3));
                     ConnectionNotice("select-config",
-                        raw2 == "\"character-slot\"" ?
+                        slotReply == "\"character-slot\"" ?
                             "Đã chọn ô nhân vật đã lưu · " + Profile.CharacterSlotDescription() :
                             "Đã gửi lệnh chọn ô nhân vật · chờ game picker tải lại");
-                    SetStatus(raw2 == "\"character-slot\"" ?
+                    SetStatus(slotReply == "\"character-slot\"" ?
                         "Đã chọn ô nhân vật đã lưu" : "Đang chờ game nạp lại layout 6 ô");
                 }
                 catch (Exception ex) when (ex is TimeoutException or
