@@ -7,7 +7,8 @@ namespace DravaLia;
 /// </summary>
 internal static class GiftCodeListStore
 {
-    private const int MaxCodes = 100, MaxLength = 128;
+    private const int MaxCodes = 100;
+    internal const int MaxLength = 128;
 
     internal static string FileAt(string root) => Path.Combine(root, "giftcodes.txt");
 

@@ -133,7 +133,7 @@ internal static class SessionWorker
                     // timeout and reports an unknown outcome.
                     if (!Guid.TryParseExact(command.RequestId, "N",
                             out _) ||
-                        command.GiftCode.Length > 128)
+                        command.GiftCode.Length > GiftCodeListStore.MaxLength)
                     {
                         // Returning null means no state report follows.
                         return null;
