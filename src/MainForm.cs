@@ -189,7 +189,7 @@ namespace DravaLia
         private double TotalMemoryMb => _sessions
             .SelectMany(p => p.WorkingSetSamples)
             .GroupBy(p => p.Key)
-            .Sum(g => (double)g.Max(p => p.Value)) / 1048576.0;
+            .Sum(g => g.Max(p => p.Value)) / 1048576.0;
         private static readonly Color Bg = StudioTheme.Background;
         private static readonly Color Surface = StudioTheme.Surface;
         private static readonly Color Accent = StudioTheme.Accent;
