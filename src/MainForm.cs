@@ -882,8 +882,8 @@ namespace DravaLia
             actions.Controls.Add(StudioTheme.Button("+  Thêm tài khoản", (_, _) => AddProfile(), 155, true));
             actions.Controls.Add(MakeButton("Chạy tất cả", async (_, _) => await StartAllAsync(), 110));
             actions.Controls.Add(MakeButton("Ẩn tất cả", (_, _) => HideAll(), 105));
-            // The click handler is empty here; the Click handler added below opens the menu just
-            // below the button. Right-click also opens it through ContextMenuStrip.
+            // The click handler is empty here; the one added after the menu items opens the menu
+            // just below the button. Right-click also opens it through ContextMenuStrip.
             var menuButton = MakeButton("Thao tác  ▾", (_, _) => { }, 120);
             var menu = new ContextMenuStrip
             {
