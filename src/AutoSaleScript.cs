@@ -76,7 +76,7 @@ internal static class AutoSaleScript
       };
     }
     """;
-    private const string Bridge = """
+    private const string SaleBridge = """
     if (!window.__v073SaleBridge) {
       const pending = new Map();
       window.chrome.webview.addEventListener('message', event => {
@@ -159,84 +159,9 @@ internal static class AutoSaleScript
         return $$$"""
 (() => { if (window !== window.top || location.origin !== 'https://play.melririx.com') return null;
 const options = {{{options}}};
-if (!window.__v073SaleBridge) {
-  const pending = new Map();
-  window.chrome.webview.addEventListener('message', event => {
-    const data = event.data;
-    if (data?.type !== 'v073-sale-permission-result') return;
-    const entry = pending.get(data.id);
-    if (!entry) return;
-    pending.delete(data.id); clearTimeout(entry.timer); entry.resolve({ok:data.ok === true, error:data.error});
-  });
-  window.__v073SaleBridge = { authorizeSale() {
-    return new Promise((resolve, reject) => {
-      const id = crypto.randomUUID();
-      const timer = setTimeout(() => { pending.delete(id); reject(Error('Ứng dụng chưa trả lời quyền bán.')); }, 5000);
-      pending.set(id, {resolve, timer});
-      window.chrome.webview.postMessage({type:'v073-sale-permission', id});
-    });
-  }};
-}
-if (!window.__v073SupplyBridge) {
-  const pending = new Map();
-  window.chrome.webview.addEventListener('message', event => {
-    const data=event.data;
-    if(data?.type!=='v073-supply-permission-result')return;
-    const entry=pending.get(data.id);if(!entry)return;
-    pending.delete(data.id);clearTimeout(entry.timer);entry.resolve({ok:data.ok===true});
-  });
-  window.__v073SupplyBridge={authorizeSupply(){return new Promise(resolve=>{
-    const id=crypto.randomUUID(),timer=setTimeout(()=>{pending.delete(id);resolve({ok:false});},5000);
-    pending.set(id,{resolve,timer});window.chrome.webview.postMessage({type:'v073-supply-permission',id});
-  });}};
-}
-if (!window.__v073NpcBridge) {
-  const pending = new Map(), active = new Set(), expired = new Set(), revoked = new Set();
-  window.chrome.webview.addEventListener('message', event => {
-    const data = event.data;
-    if (data?.type !== 'v073-npc-trip-result') return;
-    const entry = pending.get(data.id);
-    if (!entry) {
-      if (expired.delete(data.id) && data.ok && data.leaseId)
-        window.chrome.webview.postMessage({type:'v073-npc-trip-release',id:crypto.randomUUID(),leaseId:data.leaseId});
-      return;
-    }
-    pending.delete(data.id); clearTimeout(entry.timer);
-    if (data.ok && data.leaseId && revoked.has(data.leaseId)) {
-      window.chrome.webview.postMessage({type:'v073-npc-trip-release',id:crypto.randomUUID(),leaseId:data.leaseId});
-      entry.resolve({ok:false,error:'Lượt tìm NPC đã bị hủy.'}); return;
-    }
-    if (data.ok && data.leaseId) active.add(data.leaseId);
-    entry.resolve({ok:data.ok===true,id:data.leaseId,leaseId:data.leaseId,busy:data.busy===true,error:data.error});
-  });
-  window.addEventListener('v073-npc-trip-cancel', event => {
-    const id = event.detail?.leaseId;
-    if (id) {
-      active.delete(id); revoked.add(id);
-      if (revoked.size > 32) revoked.delete(revoked.values().next().value);
-    } else active.clear();
-  });
-  window.__v073NpcBridge = {
-    acquireTrip() {
-      return new Promise(resolve => {
-        const id = crypto.randomUUID();
-        const timer = setTimeout(() => {
-          pending.delete(id); expired.add(id);
-          if (expired.size > 32) expired.delete(expired.values().next().value);
-          resolve({ok:false,error:'Chưa nhận được quyền đi NPC.'});
-        }, 7000);
-        pending.set(id,{resolve,timer});
-        window.chrome.webview.postMessage({type:'v073-npc-trip-acquire',id});
-      });
-    },
-    validTrip(id) { return active.has(id) && document.visibilityState !== 'hidden'; },
-    releaseTrip(id) {
-      if (!id) return;
-      active.delete(id);
-      window.chrome.webview.postMessage({type:'v073-npc-trip-release',id:crypto.randomUUID(),leaseId:id});
-    }
-  };
-}
+{{{SaleBridge}}}
+{{{SupplyBridge}}}
+{{{NpcBridge}}}
 {{{Source}}}
 {{{NpcSource}}}
 {{{SupplySource}}}
